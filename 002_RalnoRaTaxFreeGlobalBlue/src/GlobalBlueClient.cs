@@ -3,7 +3,6 @@ using RestSharp;
 using System;
 using System.Net;
 using RalnoRa.Entities;
-using RalnoRa.TaxFree.GlobalBlue.Requests;
 using RalnoRa.TaxFree.GlobalBlue.Responses;
 using RalnoRa.Utils;
 

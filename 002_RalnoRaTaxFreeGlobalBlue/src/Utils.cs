@@ -128,7 +128,7 @@ namespace RalnoRa.TaxFree.GlobalBlue
 #pragma warning disable CA1416
                             chunk.SetBackground(new BaseColor(0, 0, 0));
 #pragma warning restore CA1416
-                            chunk.Font = FontFactory.GetFont("Verdana", 8f, BaseColor.WHITE);
+                            chunk.Font = FontFactory.GetFont("Verdana", 8f, BaseColor.White);
                             inverseText.Alignment = Element.ALIGN_CENTER;
                             inverseText.Add(chunk);
 

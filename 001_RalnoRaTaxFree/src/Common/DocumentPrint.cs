@@ -111,8 +111,10 @@ namespace RalnoRa.TaxFree.Common
 
         public static void AddImage(Document doc, System.Drawing.Bitmap bitmap, float w, float h)
         {
-            // Black is passed as the colour the image is converted with.
-            iTextSharp.text.Image jpg = iTextSharp.text.Image.GetInstance(bitmap, BaseColor.BLACK);
+            // The bitmap is handed over as PNG bytes.
+            var png = new MemoryStream();
+            bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            iTextSharp.text.Image jpg = iTextSharp.text.Image.GetInstance(png.ToArray());
             jpg.ScaleToFit(w, h);
             jpg.Alignment = iTextSharp.text.Image.ALIGN_MIDDLE;
             doc.Add(jpg);

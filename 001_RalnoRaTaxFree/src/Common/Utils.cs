@@ -142,7 +142,7 @@ namespace RalnoRa.TaxFree.Common
         /// Returns null when there is no primary tax or the lookup throws, after logging; a
         /// secondary tax is only copied onto a primary one.
         /// </summary>
-        public static TaxValue GetTaxValue(int taxCodeId, int taxRegionId)
+        public static TaxValue GetTaxValue(this int taxCodeId, int taxRegionId)
         {
             try
             {

@@ -271,7 +271,7 @@ namespace RalnoRa.TaxFree
             {
                 shopInvoiceNumber = document.DocumentIdentifier,
                 externalDocumentReference = document.SignatureStampPT,
-                shop = new Shop { 
+                shop = new GlobalBlue.IssueModel.Shop { 
                     deskId = settings.DeskId,
                     shopId = settings.ShopId,
                     shopAssistant = document.SalesMan?.Name?.TrimToMaxLength(50),

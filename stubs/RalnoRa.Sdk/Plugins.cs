@@ -107,9 +107,9 @@ namespace RalnoRa.Library
             try
             {
                 if (XDLicence.IsGC)
-                    ((IEntryPoint)Activator.CreateInstance(types.First(t => typeof(IEntryPoint).IsAssignableFrom(t)), true)).GetEntryPoint();
+                    ((IEntryPoint)Activator.CreateInstance(types.First(Is<IEntryPoint>), true)).GetEntryPoint();
                 else
-                    ((IXDEntryPoint)Activator.CreateInstance(types.First(t => typeof(IXDEntryPoint).IsAssignableFrom(t)), true)).Init();
+                    ((IXDEntryPoint)Activator.CreateInstance(types.First(Is<IXDEntryPoint>), true)).Init();
             }
             catch (Exception e)
             {
@@ -123,6 +123,13 @@ namespace RalnoRa.Library
             };
         }
 
-        static IEnumerable<T> Create<T>(Type[] types) => types.Where(t => typeof(T).IsAssignableFrom(t)).Select(t => (T)Activator.CreateInstance(t, true));
+        static IEnumerable<T> Create<T>(Type[] types) => types.Where(Is<T>).Select(t => (T)Activator.CreateInstance(t, true));
+
+        /// <summary>A type whose fields name WPF types does not load here: it is no match.</summary>
+        static bool Is<T>(Type type)
+        {
+            try { return typeof(T).IsAssignableFrom(type); }
+            catch (TypeLoadException) { return false; }
+        }
     }
 }

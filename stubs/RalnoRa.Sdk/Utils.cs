@@ -41,12 +41,12 @@ namespace RalnoRa
 namespace RalnoRa.Utils
 {
     /// <summary>
-    /// The host's settings: key=value lines of RalnoRa.ini beside this assembly, or of the file
+    /// The host's settings: key=value lines of RalnoRa.ini in the program's folder, or of the file
     /// that RALNORA_INI names.
     /// </summary>
     public static class IniFile
     {
-        static readonly Dictionary<string, string> values = File.ReadAllLines(Environment.GetEnvironmentVariable("RALNORA_INI") ?? Path.Combine(Path.GetDirectoryName(typeof(IniFile).Assembly.Location), "RalnoRa.ini"))
+        static readonly Dictionary<string, string> values = File.ReadAllLines(Environment.GetEnvironmentVariable("RALNORA_INI") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalnoRa.ini"))
             .Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2).ToDictionary(x => x[0].Trim(), x => x[1].Trim());
 
         public static string Get(string key, string defaultValue = null) => values.TryGetValue(key, out var value) ? value : defaultValue;

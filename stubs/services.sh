@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Installs what is missing and starts what the plug-in needs on this machine: Mono, MariaDB with
+# the sample till database, CUPS with the PDF queue. Safe to run twice.
+set -e
+cd "$(dirname "$0")"
+
+missing=""
+for package in mono-complete libgdiplus mariadb-server cups printer-driver-cups-pdf poppler-utils iso-codes; do
+  dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
+done
+if [ -n "$missing" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
+fi
+
+# The plug-in's SQL spells its tables in both cases, as a Windows server takes them.
+printf '[mysqld]\nlower_case_table_names=1\n' > /etc/mysql/mariadb.conf.d/60-ralnora.cnf
+if [ "$(mariadb -uroot -N -e 'SELECT @@lower_case_table_names' 2>/dev/null)" != 1 ]; then
+  service mariadb stop >/dev/null 2>&1 || true
+  service mariadb start >/dev/null
+fi
+mariadb -uroot -e "CREATE DATABASE IF NOT EXISTS ralnora; CREATE USER IF NOT EXISTS 'ralnora'@'%' IDENTIFIED BY 'ralnora';
+  CREATE USER IF NOT EXISTS 'ralnora'@'localhost' IDENTIFIED BY 'ralnora'; GRANT ALL ON ralnora.* TO 'ralnora'@'%'; GRANT ALL ON ralnora.* TO 'ralnora'@'localhost';"
+mariadb -uroot ralnora < sample-till.sql
+
+pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
+until lpstat -r >/dev/null 2>&1; do sleep 0.2; done
+lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
+echo "services ready"

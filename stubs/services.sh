@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Installs what is missing and starts what the plug-in needs on this machine: Mono, MariaDB with
-# the sample till database, CUPS with the PDF queue. Safe to run twice.
+# the sample till database, CUPS with the PDF queue, and the refund service stand-in. Safe to run
+# twice.
 set -e
 cd "$(dirname "$0")"
 
 missing=""
-for package in mono-complete libgdiplus mariadb-server cups printer-driver-cups-pdf poppler-utils iso-codes; do
+for package in mono-complete libgdiplus mariadb-server cups printer-driver-cups-pdf poppler-utils iso-codes curl; do
   dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
@@ -26,4 +27,12 @@ mariadb -uroot ralnora < sample-till.sql
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
 until lpstat -r >/dev/null 2>&1; do sleep 0.2; done
 lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
+
+# The refund service stand-in, in the background, on its port of stubs/GlobalBlueService/appsettings.json.
+if ! curl -sf -o /dev/null http://127.0.0.1:5180/ui; then
+  dotnet build -v q -nologo GlobalBlueService >/dev/null
+  (cd GlobalBlueService/bin/Debug/net10.0 && setsid nohup dotnet GlobalBlueService.dll >/tmp/gbservice.log 2>&1 &)
+  for _ in $(seq 120); do curl -sf -o /dev/null http://127.0.0.1:5180/ui && break; sleep 0.5; done
+  curl -sf -o /dev/null http://127.0.0.1:5180/ui
+fi
 echo "services ready"

@@ -116,7 +116,7 @@ namespace RalnoRa.Framework
 
         internal override bool Ask()
         {
-            if (options.Count <= 30) Console.WriteLine(string.Join(Environment.NewLine, options.Select(x => $"  {value(x)} {display(x)}")));
+            if (options.Count <= 30) Console.WriteLine(string.Join(Environment.NewLine, options.Select(x => Equals(value(x), display(x)) ? $"  {value(x)}" : $"  {value(x)} {display(x)}")));
             return base.Ask();
         }
     }

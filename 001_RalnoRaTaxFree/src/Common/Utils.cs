@@ -92,7 +92,7 @@ namespace RalnoRa.TaxFree.Common
                         Country = Localization.ConvertToISOAplha2(mrzCode[FieldType.Country]),
                         DateOfBirth = DateTime.ParseExact(mrzCode[FieldType.DateOfBirth], "yyMMdd", System.Globalization.CultureInfo.CurrentCulture),
                         DocumentId = mrzCode[FieldType.DocumentNumber],
-                        DocumentCountry = Localization.ConvertToISOAplha2(mrzCode[FieldType.DocumentType]),
+                        DocumentCountry = Localization.ConvertToISOAplha2(mrzCode[FieldType.Country]),
                         CustomerName = mrzCode[FieldType.Name].DocumentNameToInformalName()
                     };
 

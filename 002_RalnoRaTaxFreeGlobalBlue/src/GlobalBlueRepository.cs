@@ -12,8 +12,14 @@ namespace RalnoRa.TaxFree.GlobalBlue
     /// Keeps one row per sale document in GlobalBlueIssuedSales with the refund cheque identifier,
     /// the gross amount and a void flag.
     /// </summary>
-    internal class GlobalBlueRepository
+    internal class GlobalBlueRepository : ITaxFreeRepository<GbDocIdentifier>
     {
+        FunctionResponse<DocumentIdentifier> ITaxFreeRepository<GbDocIdentifier>.GetLastIssuedDocument() => GetLastIssuedDocument();
+
+        FunctionResponse<GbDocIdentifier> ITaxFreeRepository<GbDocIdentifier>.TaxFreeWasIssued(int document, int serie, int number) => TaxFreeWasIssued(document, serie, number);
+
+        FunctionResponse<GbDocIdentifier> ITaxFreeRepository<GbDocIdentifier>.TaxFreeWasIssued(Guid documentGuid) => TaxFreeWasIssued(documentGuid);
+
         public static void SaveIdentifier(Guid documentGuid, string identifier, decimal totalGrossAmount)
         {
             // "insert ignore" skips the row when the DocumentGuid key already exists, so the first

@@ -21,7 +21,7 @@ IResult Refuse(HttpContext context, int status, string reason)
 {
     context.Response.StatusCode = status;
     context.Features.Get<IHttpResponseFeature>()!.ReasonPhrase = reason;
-    return Results.Text(reason);
+    return Results.Json(new { Message = reason }, statusCode: status);
 }
 
 app.MapPost("/service/api/UserAuthentication/RequestSessionToken", (JsonObject body) =>

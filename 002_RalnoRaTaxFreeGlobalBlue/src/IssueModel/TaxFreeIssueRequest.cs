@@ -148,9 +148,10 @@ namespace RalnoRa.TaxFree.GlobalBlue.IssueModel
 	/// <summary>
 	/// Document id paired with its gross amount; both are passed to reprint and void calls.
 	/// </summary>
-	public class GbDocIdentifier
+	public class GbDocIdentifier : ITaxFreeIdentifier
 	{
 		public decimal TotalGrossAmount { get; set; }
 		public string DocIdentifier { get; set; }
+		public string Identifier => DocIdentifier;
 	}
 }

@@ -25,7 +25,7 @@ mariadb -uroot -e "CREATE DATABASE IF NOT EXISTS ralnora; CREATE USER IF NOT EXI
 mariadb -uroot ralnora < sample-till.sql
 
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
-until lpstat -r >/dev/null 2>&1; do sleep 0.2; done
+for _ in $(seq 100); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
 lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 
 # The refund service stand-in, in the background, on its port of stubs/GlobalBlueService/appsettings.json.

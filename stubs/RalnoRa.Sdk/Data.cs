@@ -126,14 +126,12 @@ namespace RalnoRa.Data
                 });
             }
             guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
-            foreach (DataRow reference in Db.CurrentDatabase.GetDataTable("SELECT OriginDocumentGuid, OriginBodyGuid, RelationType, Quantity FROM DocumentsReferences WHERE DocumentGuid = @guid", guid).Rows)
+            foreach (DataRow reference in Db.CurrentDatabase.GetDataTable("SELECT OriginDocumentGuid, RelationType FROM DocumentsReferences WHERE DocumentGuid = @guid", guid).Rows)
             {
                 document.DocumentReferences.Add(new DocumentReferenceBE
                 {
                     OriginDocumentGuid = Guid.Parse(reference.Field<string>(0)),
-                    OriginBodyGuid = Guid.Parse(reference.Field<string>(1)),
-                    RelationType = (DocumentRelationType)reference.Field<int>(2),
-                    Quantity = reference.Field<decimal>(3)
+                    RelationType = (DocumentRelationType)reference.Field<int>(1)
                 });
             }
             return document;

@@ -147,9 +147,7 @@ namespace RalnoRa.Entities
     public class DocumentReferenceBE
     {
         public Guid OriginDocumentGuid { get; set; }
-        public Guid OriginBodyGuid { get; set; }
         public DocumentRelationType RelationType { get; set; }
-        public decimal Quantity { get; set; }
     }
 
     public class ItemTransactionDocument
@@ -237,8 +235,5 @@ namespace RalnoRa.Entities
         public DateTime CreationDate { get; set; }
     }
 
-    public class DocumentBodyBE
-    {
-        public Guid Guid { get; set; }
-    }
+    public class DocumentBodyBE { }
 }

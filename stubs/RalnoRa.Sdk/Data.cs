@@ -108,7 +108,7 @@ namespace RalnoRa.Data
             {
                 Guid = Guid.Parse(row.Field<string>("Guid")),
                 TypeEntity = type,
-                DocumentIdentifier = $"{type.KeyId} {row.Field<int>("SerieId")}/{row.Field<int>("Number")}",
+                DocumentIdentifier = new DocumentIdentifier(type.Id, row.Field<int>("SerieId"), row.Field<int>("Number")).StringIdentifier,
                 CreateDate = row.Field<DateTime>("CreationDate"),
                 EntityName = row.Field<string>("EntityName"),
                 TotalAmount = row.Field<decimal>("TotalAmount"),

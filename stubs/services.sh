@@ -31,7 +31,7 @@ lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups
 # The refund service stand-in, in the background, on its port of stubs/GlobalBlueService/appsettings.json.
 if ! curl -sf -o /dev/null http://127.0.0.1:5180/ui; then
   dotnet build -v q -nologo GlobalBlueService >/dev/null
-  (cd GlobalBlueService/bin/Debug/net10.0 && setsid nohup dotnet GlobalBlueService.dll >/tmp/gbservice.log 2>&1 &)
+  (cd GlobalBlueService/bin/Debug/net10.0 && setsid nohup dotnet GlobalBlueService.dll &) >/tmp/gbservice.log 2>&1
   for _ in $(seq 120); do curl -sf -o /dev/null http://127.0.0.1:5180/ui && break; sleep 0.5; done
   curl -sf -o /dev/null http://127.0.0.1:5180/ui
 fi

@@ -107,9 +107,10 @@ app.MapPost("/ui/integra", (HttpContext context) =>
             };
             cheques.Add(cheque);
         }
+        // The form ends its dialog on the PDF, so the issue is reported as ended before it.
         events.Add(new { Type = "EvtIC2ActionStatus", Data = new { status = "issuing_start" } });
-        events.Add(new { Type = "EvtPdfPrint", Data = new { content = Coupon(cheque), encoding = "base64", mimeType = "application/pdf", numericDocIdentifier = cheque.GbReference, totalGrossAmount = cheque.TotalGrossAmount, totalRefundAmount = cheque.TotalRefundAmount, shopInvoiceNumber = cheque.ReceiptNumber } });
         events.Add(new { Type = "EvtIC2ActionStatus", Data = new { status = "issuing_end" } });
+        events.Add(new { Type = "EvtPdfPrint", Data = new { content = Coupon(cheque), encoding = "base64", mimeType = "application/pdf", numericDocIdentifier = cheque.GbReference, totalGrossAmount = cheque.TotalGrossAmount, totalRefundAmount = cheque.TotalRefundAmount, shopInvoiceNumber = cheque.ReceiptNumber } });
     }
     catch (Exception e) when (e is JsonException || e is InvalidDataException || e is InvalidOperationException)
     {

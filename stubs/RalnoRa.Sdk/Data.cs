@@ -83,7 +83,7 @@ namespace RalnoRa.Data
 
     public class SalesDocumentProvider
     {
-        const string Header = "SELECT Guid, DocumentTypeId, SerieId, Number, CreationDate, EntityName, TotalAmount FROM DocumentsHeaders";
+        const string Header = "SELECT Guid, DocumentTypeId, SerieId, Number, CreationDate, EntityKeyId, EntityName, TotalAmount FROM DocumentsHeaders";
 
         public T Get<T>(Guid guid) where T : SalesDocument, new() => Read<T>(Header + " WHERE Guid = @guid", Db.CurrentDatabase.CreateParameter("@guid", guid));
 
@@ -104,13 +104,16 @@ namespace RalnoRa.Data
         {
             var row = Db.CurrentDatabase.GetDataRow(sql, parameters) ?? throw new KeyNotFoundException("Documento não encontrado.");
             var type = GlobalVars.GlobalListXConfigDocumentsTypes.First(x => x.Id == row.Field<int>("DocumentTypeId"));
+            var customer = GlobalVars.GlobalListEntity.FirstOrDefault(x => x.KeyId == row.Field<string>("EntityKeyId"));
             var document = new T
             {
                 Guid = Guid.Parse(row.Field<string>("Guid")),
                 TypeEntity = type,
                 DocumentIdentifier = new DocumentIdentifier(type.Id, row.Field<int>("SerieId"), row.Field<int>("Number")).StringIdentifier,
                 CreateDate = row.Field<DateTime>("CreationDate"),
+                Entity = customer,
                 EntityName = row.Field<string>("EntityName"),
+                Address = new PostalAddress { Line1 = customer?.Address, StateOrProvince = customer?.State, PostalCode = customer?.PostalCode, City = customer?.City },
                 TotalAmount = row.Field<decimal>("TotalAmount"),
             };
             var guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);

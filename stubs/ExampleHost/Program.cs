@@ -1,6 +1,7 @@
 // The example host (see README): a console stand-in for the point-of-sale program that loads the
 // plug-in as the host does and offers its commands and the host actions that reach it.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RalnoRa.Business;
@@ -32,6 +33,9 @@ namespace ExampleHost
                 if (line == null || line == "SAIR") return;
                 try { Run(line); }
                 catch (Exception e) { Console.WriteLine($"Erro: {e.Message}"); }
+                // The current customer, as the till's sale screen shows it.
+                var customer = GlobalVars.GlobalCustomer;
+                if (customer != null) Console.WriteLine($"Cliente: {customer.Name} {customer.IdentificationNumber} {customer.Country}");
             }
         }
 
@@ -85,7 +89,10 @@ namespace ExampleHost
             DocumentReferences = { new DocumentReferenceBE { OriginDocumentGuid = origin.Guid, RelationType = DocumentRelationType.Origin } }
         };
 
-        /// <summary>The tax free summary with its buttons, or validate and issue, through each registered provider.</summary>
+        /// <summary>
+        /// The tax free summary with its buttons, through each registered provider; to issue, then the
+        /// summary's traveller into the document, validate and issue, as the till does.
+        /// </summary>
         static void TaxFree(SalesDocument document, bool issue)
         {
             if (TaxFreeManager.Providers.Count == 0) Console.WriteLine("Nenhum fornecedor de tax free registado.");
@@ -94,20 +101,34 @@ namespace ExampleHost
                 var providerSettings = provider.NewSettingsInstance();
                 new ConfigProvider().Fill(providerSettings);
                 var settings = new TaxFreeSettings { ProviderSettings = providerSettings };
-                if (issue)
-                {
-                    var response = provider.Validate(document, settings);
-                    if (response.Success) provider.IssueTaxFree(document, providerSettings);
-                    else Console.WriteLine(response.GetErrorMessage());
-                    continue;
-                }
                 var data = new TaxFreeSummaryData();
                 provider.InitializeSummaryData(settings, ref data);
                 var buttons = provider.TaxFreeSummaryOptions;
                 var choice = new RequestItemOptions($"{provider.Name}: opção", buttons[0].CommandID, buttons, "Caption", "CommandID");
-                if (MessageDispatcher.RequestData("Resumo tax free", choice))
-                    CommandBroker.Execute((string)choice.Value, buttons.First(x => x.CommandID == (string)choice.Value).CommandParameter);
+                var confirmed = MessageDispatcher.RequestData("Resumo tax free", choice);
+                if (confirmed) CommandBroker.Execute((string)choice.Value, buttons.First(x => x.CommandID == (string)choice.Value).CommandParameter);
                 Console.WriteLine($"{data.CustomerName} {data.DocId} {data.Country} {data.DateOfBirth:yyyy-MM-dd}");
+                if (!issue || !confirmed) continue;
+
+                FunctionResponse response;
+                if (XDLicence.IsGC)
+                {
+                    // The back office hands over the stored document's header; the provider reads the whole document itself.
+                    var header = new DocumentHeaderBE { Guid = document.Guid, CreationDate = document.CreateDate };
+                    var details = new List<DocumentBodyBE>();
+                    response = provider.Validate(header, details, settings);
+                    if (response.Success) provider.IssueTaxFree(header, details, providerSettings);
+                }
+                else
+                {
+                    document.ExtraInfo.CustomerIdentificationNumber = data.DocId;
+                    document.ExtraInfo.CustomerIdentificationIssuerCountry = data.DocCountry;
+                    document.ExtraInfo.CustomerResidenceCountry = data.Country;
+                    document.ExtraInfo.CustomerBirthDate = data.DateOfBirth;
+                    response = provider.Validate(document, settings);
+                    if (response.Success) provider.IssueTaxFree(document, providerSettings);
+                }
+                if (!response.Success) Console.WriteLine(response.GetErrorMessage());
             }
         }
     }

@@ -115,6 +115,13 @@ namespace RalnoRa.Data
                 EntityName = row.Field<string>("EntityName"),
                 Address = new PostalAddress { Line1 = customer?.Address, StateOrProvince = customer?.State, PostalCode = customer?.PostalCode, City = customer?.City },
                 TotalAmount = row.Field<decimal>("TotalAmount"),
+                ExtraInfo = new SalesDocumentExtraInfo
+                {
+                    CustomerIdentificationNumber = customer?.IdentificationNumber,
+                    CustomerIdentificationIssuerCountry = customer?.IdentificationIssuerCountry,
+                    CustomerResidenceCountry = customer?.Country,
+                    CustomerBirthDate = customer?.DateOfBirth ?? default
+                }
             };
             var guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
             foreach (DataRow body in Db.CurrentDatabase.GetDataTable("SELECT ItemKeyId, Description, Quantity, TotalNetAmount, ItemType, TaxCodeId FROM DocumentsBodys WHERE DocumentGuid = @guid", guid).Rows)
@@ -128,6 +135,11 @@ namespace RalnoRa.Data
                     Item = new Item { ItemType = body.Field<int>(4), Tax1 = body.Field<int>(5) }
                 });
             }
+            document.TotalNetAmount = document.Details.Sum(x => x.TotalNetAmount);
+            document.TotalTaxAmount = document.TotalAmount - document.TotalNetAmount;
+            guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
+            foreach (DataRow payment in Db.CurrentDatabase.GetDataTable("SELECT PaymentMechanism, PaymentTypeId FROM DocumentsPayments WHERE DocumentGuid = @guid", guid).Rows)
+                document.PaymentDetails.Add(new InvoicePaymentDetailsBE { PaymentMechanism = payment.Field<string>(0), PaymentTypeId = payment.Field<int?>(1) });
             guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
             foreach (DataRow reference in Db.CurrentDatabase.GetDataTable("SELECT OriginDocumentGuid, RelationType FROM DocumentsReferences WHERE DocumentGuid = @guid", guid).Rows)
             {

@@ -94,8 +94,8 @@ namespace RalnoRa.Utils
         public static List<XConfigDocumentSerie> GlobalListXConfigDocumentsSeries => series ?? (series = Rows("SELECT Id, Description, Inactive FROM DocumentSeries")
             .Select(x => new XConfigDocumentSerie { Id = x.Field<int>(0), Description = x.Field<string>(1), Inactive = x.Field<bool>(2) }).ToList());
 
-        public static List<Entity> GlobalListEntity => entities ?? (entities = Rows("SELECT KeyId, Name, IdentificationNumber, IdentificationIssuerCountry, Address, PostalCode, City, Country FROM Customers")
-            .Select(x => new Entity { KeyId = x.Field<string>(0), Name = x.Field<string>(1), IdentificationNumber = x.Field<string>(2), IdentificationIssuerCountry = x.Field<string>(3), Address = x.Field<string>(4), PostalCode = x.Field<string>(5), City = x.Field<string>(6), Country = x.Field<string>(7) }).ToList());
+        public static List<Entity> GlobalListEntity => entities ?? (entities = Rows("SELECT KeyId, Name, IdentificationNumber, IdentificationIssuerCountry, Address, PostalCode, City, Country, BirthDate FROM Customers")
+            .Select(x => new Entity { KeyId = x.Field<string>(0), Name = x.Field<string>(1), IdentificationNumber = x.Field<string>(2), IdentificationIssuerCountry = x.Field<string>(3), Address = x.Field<string>(4), PostalCode = x.Field<string>(5), City = x.Field<string>(6), Country = x.Field<string>(7), DateOfBirth = x.Field<DateTime?>(8) ?? default }).ToList());
 
         public static Entity GlobalCustomer { get; set; }
 

@@ -123,8 +123,9 @@ namespace RalnoRa.Data
                     CustomerBirthDate = customer?.DateOfBirth ?? default
                 }
             };
-            var guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
-            foreach (DataRow body in Db.CurrentDatabase.GetDataTable("SELECT ItemKeyId, Description, Quantity, TotalNetAmount, ItemType, TaxCodeId FROM DocumentsBodys WHERE DocumentGuid = @guid", guid).Rows)
+            // The document's rows in a table keyed by DocumentGuid.
+            DataRowCollection Rows(string sql) => Db.CurrentDatabase.GetDataTable(sql, Db.CurrentDatabase.CreateParameter("@guid", document.Guid)).Rows;
+            foreach (DataRow body in Rows("SELECT ItemKeyId, Description, Quantity, TotalNetAmount, ItemType, TaxCodeId FROM DocumentsBodys WHERE DocumentGuid = @guid"))
             {
                 document.Details.Add(new SalesDocumentDetail
                 {
@@ -137,11 +138,9 @@ namespace RalnoRa.Data
             }
             document.TotalNetAmount = document.Details.Sum(x => x.TotalNetAmount);
             document.TotalTaxAmount = document.TotalAmount - document.TotalNetAmount;
-            guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
-            foreach (DataRow payment in Db.CurrentDatabase.GetDataTable("SELECT PaymentMechanism, PaymentTypeId FROM DocumentsPayments WHERE DocumentGuid = @guid", guid).Rows)
+            foreach (DataRow payment in Rows("SELECT PaymentMechanism, PaymentTypeId FROM DocumentsPayments WHERE DocumentGuid = @guid"))
                 document.PaymentDetails.Add(new InvoicePaymentDetailsBE { PaymentMechanism = payment.Field<string>(0), PaymentTypeId = payment.Field<int?>(1) });
-            guid = Db.CurrentDatabase.CreateParameter("@guid", document.Guid);
-            foreach (DataRow reference in Db.CurrentDatabase.GetDataTable("SELECT OriginDocumentGuid, RelationType FROM DocumentsReferences WHERE DocumentGuid = @guid", guid).Rows)
+            foreach (DataRow reference in Rows("SELECT OriginDocumentGuid, RelationType FROM DocumentsReferences WHERE DocumentGuid = @guid"))
             {
                 document.DocumentReferences.Add(new DocumentReferenceBE
                 {

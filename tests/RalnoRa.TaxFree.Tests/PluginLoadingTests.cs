@@ -19,6 +19,7 @@ namespace RalnoRa.TaxFree.Tests
             var plugin = Load();
             Assert.Equal(new[] { "GB_SETTINGS", "GB_READ_PASSPORT", "GB_SMART_SEARCH", "GB_REPRINT", "GB_DELETE_TAXFREE" }, plugin.Commands.Select(x => x.CommandKey));
             Assert.Single(plugin.DocumentHooks);
+            Assert.Equal("pack://application:,,,/RalnoRa.TaxFree.GlobalBlue;component/Resources/GlobalBlue.png", plugin.Commands[0].Icon16.OriginalString);
 
             XDLicence.IsGC = true;
             try

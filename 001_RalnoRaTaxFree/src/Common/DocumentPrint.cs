@@ -153,9 +153,9 @@ namespace RalnoRa.TaxFree.Common
             try
             {
                 BarcodeWriter barWriter = new BarcodeWriter() { Format = BarcodeFormat.CODE_128 };
-                System.Drawing.Bitmap bm = barWriter.Write(QCText);
-                var newQrcode = new System.Drawing.Bitmap(bm);
-                AddImage(doc, newQrcode, 104f, 120f);
+                using (System.Drawing.Bitmap bm = barWriter.Write(QCText))
+                using (var newQrcode = new System.Drawing.Bitmap(bm))
+                    AddImage(doc, newQrcode, 104f, 120f);
             }
             catch (Exception ex)
             {
@@ -172,9 +172,9 @@ namespace RalnoRa.TaxFree.Common
             try
             {
                 BarcodeWriter barWriter = new BarcodeWriter() { Format = BarcodeFormat.QR_CODE };
-                System.Drawing.Bitmap bm = barWriter.Write(QCText);
-                var newQrcode = new System.Drawing.Bitmap(bm);
-                AddImage(doc, newQrcode, 104f, 120f);
+                using (System.Drawing.Bitmap bm = barWriter.Write(QCText))
+                using (var newQrcode = new System.Drawing.Bitmap(bm))
+                    AddImage(doc, newQrcode, 104f, 120f);
             }
             catch (Exception ex)
             {

@@ -16,7 +16,7 @@ namespace RalnoRa.TaxFree.Common
         public static Uri GetUri(string relativepath)
         {
             var assembly = System.Reflection.Assembly.GetCallingAssembly();
-            return new Uri(@"pack://application:,,,/" + assembly.GetName()?.ToString() + @";component/" + relativepath, UriKind.RelativeOrAbsolute);
+            return new Uri(@"pack://application:,,,/" + assembly.GetName()?.Name + @";component/" + relativepath, UriKind.RelativeOrAbsolute);
         }
 
         /// <summary>

@@ -22,9 +22,9 @@ namespace RalnoRa.TaxFree.GlobalBlue
 
         public static void SaveIdentifier(Guid documentGuid, string identifier, decimal totalGrossAmount)
         {
-            // "insert ignore" skips the row when the DocumentGuid key already exists, so the first
-            // identifier saved for a document is kept and the amount is not updated.
-            var sql = "insert ignore into GlobalBlueIssuedSales(DocumentGuid, GbIdentifier, TotalGrossAmount) values (@docGuid, @gbId,@grossAmount);";
+            // "replace" overwrites the row of a document whose earlier tax free was voided, so the
+            // new identifier and amount are kept and the row is active again.
+            var sql = "replace into GlobalBlueIssuedSales(DocumentGuid, GbIdentifier, TotalGrossAmount) values (@docGuid, @gbId,@grossAmount);";
             var parameters = new[]
             {
                 Db.CurrentDatabase.CreateParameter("@docGuid", documentGuid),
@@ -38,21 +38,21 @@ namespace RalnoRa.TaxFree.GlobalBlue
             }
             catch (Exception ex)
             {
-                // Failures are only logged, so the caller cannot tell whether the record was
-                // saved.
+                // Failures are logged and passed on, so the caller knows the record was not saved.
                 Log.Write(ex);
+                throw;
             }
         }
 
         /// <summary>
-        /// Success stays false both when no row exists and when the query fails. Voided rows are
-        /// still returned because IsVoid is not filtered.
+        /// Success stays false when no active row exists; voided rows are not returned. A failing
+        /// query throws.
         /// </summary>
         public static FunctionResponse<GbDocIdentifier> TaxFreeWasIssued(Guid documentGuid)
         {
             var response = new FunctionResponse<GbDocIdentifier>();
 
-            var sql = $"Select GbIdentifier, TotalGrossAmount from globalblueissuedsales where DocumentGuid ='{documentGuid}';";
+            var sql = $"Select GbIdentifier, TotalGrossAmount from globalblueissuedsales where DocumentGuid ='{documentGuid}' and IsVoid = 0;";
             try
             {
 
@@ -72,6 +72,7 @@ namespace RalnoRa.TaxFree.GlobalBlue
             catch (Exception ex)
             {
                 Log.Write(ex);
+                throw;
             }
 
             return response;
@@ -85,7 +86,7 @@ namespace RalnoRa.TaxFree.GlobalBlue
                                 gb.GbIdentifier, gb.TotalGrossAmount from globalblueissuedsales as gb
                             INNER JOIN DocumentsHeaders AS dh ON gb.DocumentGuid = dh.Guid
                             WHERE 
-                                dh.DocumentTypeId = {documentId} AND dh.SerieId = {serieId} and dh.Number = {number};";
+                                dh.DocumentTypeId = {documentId} AND dh.SerieId = {serieId} and dh.Number = {number} and gb.IsVoid = 0;";
             try
             {
 
@@ -105,6 +106,7 @@ namespace RalnoRa.TaxFree.GlobalBlue
             catch (Exception ex)
             {
                 Log.Write(ex);
+                throw;
             }
 
             return response;
@@ -143,9 +145,8 @@ namespace RalnoRa.TaxFree.GlobalBlue
                     GROUP BY db.ItemKeyId;";
 
             var table = Db.CurrentDatabase.GetDataTable(sql);
-            // If the table is null, iterating its Rows throws; the null-conditional does not
-            // prevent this.
-            foreach (DataRow row in table?.Rows)
+            // A null table gives no items.
+            foreach (DataRow row in table?.Rows ?? new DataTable().Rows)
             {
                 items.Add(new KeyValuePair<string, decimal>(row.Field<string>(0), row.Field<decimal>(1)));
             }
@@ -164,6 +165,7 @@ namespace RalnoRa.TaxFree.GlobalBlue
                         DocumentsHeaders AS dh
                             INNER JOIN
                         GlobalBlueIssuedSales AS gb ON dh.guid = gb.DocumentGuid
+                    WHERE gb.IsVoid = 0
                     ORDER BY dh.creationDate DESC , dh.id DESC
                     LIMIT 1;";
 

@@ -89,8 +89,8 @@ namespace RalnoRa.TaxFree.GlobalBlue
                     var groupReferencesByDocument = references.GroupBy(x => x.OriginDocumentGuid);
                     foreach (var group in groupReferencesByDocument)
                     {
-                        // Sales with no recorded cheque, or whose lookup failed, are skipped
-                        // without error.
+                        // Sales with no active recorded cheque are skipped without error; a failed
+                        // lookup throws.
                         var identifier = GlobalBlueRepository.TaxFreeWasIssued(group.Key);
 
                         if ((identifier != null) && identifier.Success)
@@ -102,6 +102,8 @@ namespace RalnoRa.TaxFree.GlobalBlue
                                 response.AppendError("Não foi possível anular o TaxFree associado a este documento.\n" + responseVoid.GetErrorMessage());
                                 break;
                             }
+                            // Once the service confirms, the local record is marked void, as on delete.
+                            GlobalBlueRepository.VoidTaxFree(group.Key);
                         }
 
                     }
@@ -109,9 +111,9 @@ namespace RalnoRa.TaxFree.GlobalBlue
             }
             catch (System.Exception ex)
             {
-                // Exceptions are logged but not added to the response, so errors such as a
-                // configuration failure let the credit note save without voiding anything.
+                // Exceptions are logged and block the save, since the cheque may still be active.
                 Log.Write(ex);
+                response.AppendError("Não foi possível anular o TaxFree associado a este documento.\n" + ex.Message);
             }
 
             return response;

@@ -41,7 +41,7 @@ namespace RalnoRa.TaxFree.Tests
             Assert.Contains("Anulação efectuada com sucesso", Host.Run("GB_DELETE_TAXFREE", "", "", sale.Number.ToString()));
             Assert.True(Sales.SaleIsVoid(sale.Guid));
             Assert.True(Sales.TaxFreeIsVoid(sale.Guid));
-            Assert.Contains("Não foi possível reimprimir o TaxFree:\nCheque already voided", Host.Run("GB_REPRINT", "", "", sale.Number.ToString()));
+            Assert.Contains("Não foi emitido TaxFree para este documento", Host.Run("GB_REPRINT", "", "", sale.Number.ToString()));
         }
 
         [Fact]
@@ -55,8 +55,15 @@ namespace RalnoRa.TaxFree.Tests
             Assert.False(Sales.TaxFreeIsVoid(sale.Guid));
         }
 
+        static SalesDocument CreditNote(System.Guid origin) => new SalesDocument
+        {
+            TypeEntity = GlobalVars.GlobalListXConfigDocumentsTypes.Single(x => x.InvoiceType == "NC"),
+            DocumentIdentifier = "NC 1/1",
+            DocumentReferences = { new DocumentReferenceBE { OriginDocumentGuid = origin, RelationType = DocumentRelationType.Origin } }
+        };
+
         [Fact]
-        public void HookVoidsTheChequeOnDeleteAndOnACreditNoteAndBlocksOnARefusal()
+        public void HookVoidsTheChequeOnDeleteAndOnACreditNoteOnceAndANewChequeIsKept()
         {
             var hook = Host.Plugin.DocumentHooks.Single();
             var provider = new SalesDocumentProvider();
@@ -66,25 +73,46 @@ namespace RalnoRa.TaxFree.Tests
             var document = provider.Get<SalesDocument>(deleted.Guid);
             Assert.True(hook.OnValidating(document, true).Success);
             Assert.True(Sales.TaxFreeIsVoid(deleted.Guid));
-            var refused = hook.OnValidating(document, true);
-            Assert.False(refused.Success);
-            Assert.Contains("Cheque already voided", refused.GetErrorMessage());
+            Assert.True(hook.OnValidating(document, true).Success);
+            var reissued = Sales.IssueCheque(deleted.Guid);
+            Assert.Equal(reissued, GlobalBlueRepository.TaxFreeWasIssued(deleted.Guid).ResponseData.DocIdentifier);
 
             var returned = Sales.NewSale();
             Sales.IssueCheque(returned.Guid);
-            var creditNote = new SalesDocument
-            {
-                TypeEntity = GlobalVars.GlobalListXConfigDocumentsTypes.Single(x => x.InvoiceType == "NC"),
-                DocumentIdentifier = "NC 1/1",
-                DocumentReferences = { new DocumentReferenceBE { OriginDocumentGuid = returned.Guid, RelationType = DocumentRelationType.Origin } }
-            };
-            Assert.True(hook.OnValidating(creditNote, false).Success);
-            Assert.Contains("Cheque already voided", hook.OnValidating(creditNote, false).GetErrorMessage());
+            Assert.True(hook.OnValidating(CreditNote(returned.Guid), false).Success);
+            Assert.True(Sales.TaxFreeIsVoid(returned.Guid));
+            Assert.True(hook.OnValidating(CreditNote(returned.Guid), false).Success);
 
             var other = Sales.NewSale(typeId: 4);
             Sales.IssueCheque(other.Guid);
             Assert.True(hook.OnValidating(provider.Get<SalesDocument>(other.Guid), true).Success);
             Assert.False(Sales.TaxFreeIsVoid(other.Guid));
+        }
+
+        [Fact]
+        public void HookBlocksWhenTheServiceRefusesOrTheRecordsCannotBeRead()
+        {
+            var hook = Host.Plugin.DocumentHooks.Single();
+            var sale = Sales.NewSale();
+            Sales.IssueCheque(sale.Guid, savedGrossAmount: 99m);
+            var document = new SalesDocumentProvider().Get<SalesDocument>(sale.Guid);
+            foreach (var refused in new[] { hook.OnValidating(document, true), hook.OnValidating(CreditNote(sale.Guid), false) })
+            {
+                Assert.False(refused.Success);
+                Assert.Contains("Total gross amount does not match the cheque", refused.GetErrorMessage());
+            }
+
+            Db.CurrentDatabase.ExecuteCommand("RENAME TABLE GlobalBlueIssuedSales TO GlobalBlueIssuedSalesAway");
+            try
+            {
+                Assert.False(hook.OnValidating(CreditNote(sale.Guid), false).Success);
+                Assert.ThrowsAny<System.Exception>(() => hook.OnValidating(document, true));
+                Assert.ThrowsAny<System.Exception>(() => GlobalBlueRepository.SaveIdentifier(Sales.NewSale().Guid, "700000000099", 123m));
+            }
+            finally
+            {
+                Db.CurrentDatabase.ExecuteCommand("RENAME TABLE GlobalBlueIssuedSalesAway TO GlobalBlueIssuedSales");
+            }
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace RalnoRa.TaxFree.GlobalBlue.Functions
 				var gbSettings = new GlobalBlueSettings();
 				var provider = new RalnoRa.Data.ConfigProvider();
 				// Reads the stored settings; the printer is read per terminal, apart from these.
-				provider.Get(gbSettings);
+				provider.Fill(gbSettings);
 				var globalBlueClient = new GlobalBlueClient(gbSettings);
 				var reprintResponse = globalBlueClient.Reprint(grossAmount, gbIdentifier);
 				if (reprintResponse.Success)

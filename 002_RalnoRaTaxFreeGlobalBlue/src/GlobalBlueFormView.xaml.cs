@@ -102,7 +102,10 @@ namespace RalnoRa.TaxFree.GlobalBlue
             }
             catch (Exception ex)
             {
+                // The dialog is hidden with the error kept for ErrorMessage, so the caller is told.
                 Console.WriteLine(ex.Message);
+                errorMessage = ex.Message;
+                Hide();
             }
         }
 
@@ -122,7 +125,16 @@ namespace RalnoRa.TaxFree.GlobalBlue
             // posted here before the dialog is shown again.
             if (!isFirstLoad)
             {
-                PostForm();
+                try
+                {
+                    PostForm();
+                }
+                catch (Exception ex)
+                {
+                    // A failed post, such as a refused sign-in, returns its error without the dialog.
+                    errorMessage = ex.Message;
+                    return false;
+                }
             }
             ShowDialog();
 
@@ -133,10 +145,12 @@ namespace RalnoRa.TaxFree.GlobalBlue
         {
             GlobalBlueClient globalBlueClient = new GlobalBlueClient(settings);
 
-            // A new session token is requested for every post.
+            // A new session token is requested for every post; a failed sign-in throws its error.
+            var token = globalBlueClient.GetToken();
+            if (!token.Success) throw new InvalidOperationException(token.GetErrorMessage());
             Dictionary<string, string> content = new Dictionary<string, string>
             {
-                {"sessiontoken", globalBlueClient.GetToken().ResponseData.Token},
+                {"sessiontoken", token.ResponseData.Token},
                 {"action", "issue"},
                 {"application", "integra"},
                 {"language", "pt"},

@@ -110,8 +110,9 @@ namespace RalnoRa.TaxFree.GlobalBlue
                             var theResourceUri = Common.Utils.GetUri("Resources/gb.jpg");
                             System.Windows.Resources.StreamResourceInfo streamResourceInfo = System.Windows.Application.GetResourceStream(theResourceUri);
 
-                            System.Drawing.Image logo = System.Drawing.Image.FromStream(streamResourceInfo.Stream);
-                            DocumentPrint.AddImage(document, (Bitmap)logo, 140f, 120f);
+                            using (streamResourceInfo.Stream)
+                            using (System.Drawing.Image logo = System.Drawing.Image.FromStream(streamResourceInfo.Stream))
+                                DocumentPrint.AddImage(document, (Bitmap)logo, 140f, 120f);
                         }
                         else if (line.Contains("<CENTER><BOLD>"))
                         {
@@ -242,17 +243,16 @@ namespace RalnoRa.TaxFree.GlobalBlue
                 string nextChar = jsonText.Substring(bsIndex + 1, 1);
                 int nextPosition = bsIndex;
 
-                // A backslash followed by another backslash or a slash is kept as a pair, and the
-                // search skips past both characters. Any other backslash is recorded so a second
-                // one can be inserted before it. Escapes such as \n or \" are also recorded and
-                // therefore doubled.
-                if (nextChar != @"\" && nextChar != "/")
+                // A valid JSON escape, such as \\, \/, \n or \", is kept as a pair, and the search goes
+                // on after both characters. Any other backslash is recorded so a second one can be
+                // inserted before it.
+                if (!@"\/""bfnrtu".Contains(nextChar))
                 {
                     bsPosition.Add(bsIndex);
                 }
                 else
                 {
-                    nextPosition = bsIndex + 2;
+                    nextPosition = bsIndex + 1;
                 }
                 // The recursion goes one level deeper for each backslash found, so the stack depth
                 // grows with the number of backslashes in the text.

@@ -137,7 +137,9 @@ namespace RalnoRa.TaxFree
                 // spawn new thread, run in STA, and mark current thread to wait for child thread
                 Thread thread = new Thread(() =>
                 {
-                    if (view == null) view = new GlobalBlueFormView(globalBlueSettings);
+                    // A view made on an earlier, finished thread cannot be used here, so a new one
+                    // is made.
+                    if (view == null || !view.CheckAccess()) view = new GlobalBlueFormView(globalBlueSettings);
                     SalesDocumentProvider provider = new SalesDocumentProvider();
                     SalesDocument fullDocument = provider.Get<SalesDocument>(document.Guid);
 
@@ -151,8 +153,15 @@ namespace RalnoRa.TaxFree
                     else
                     {
                         // The message stays empty on success, so no error dialog is shown
-                        // afterwards.
-                        GlobalBlueRepository.SaveIdentifier(document.Guid, view.NumericDocIdentifier, view.TotalGrossAmount);
+                        // afterwards; a failed save is shown instead.
+                        try
+                        {
+                            GlobalBlueRepository.SaveIdentifier(document.Guid, view.NumericDocIdentifier, view.TotalGrossAmount);
+                        }
+                        catch (Exception ex)
+                        {
+                            message = ex.Message;
+                        }
                     }
                 });
                 thread.SetApartmentState(ApartmentState.STA);
@@ -281,7 +290,7 @@ namespace RalnoRa.TaxFree
                 traveller = new Traveller
                 {
                     firstName = Common.Utils.FirstName(document.EntityName).TrimToMaxLength(32),
-                    lastName = document.EntityName.TrimToMaxLength(32),
+                    lastName = Common.Utils.LastName(document.EntityName).TrimToMaxLength(32),
                     dateOfBirth = document.ExtraInfo.CustomerBirthDate.ToString("yyyy-MM-dd"),
                     taxRegistrationNumber = document.ExtraInfo.CustomerIdentificationIssuerCountry == "PT" ? document.ClientVat : string.Empty, // set TaxRegistrationNumber
                     mobileNumber = gbUserMobilePhone ?? document.ExtraInfo.InvoiceEntity.MobilePhone1.TrimToMaxLength(20),
